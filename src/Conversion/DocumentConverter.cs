@@ -19,7 +19,7 @@ public static class DocumentConverter
     /// Converts each file in turn, to the one format, each with its own fresh engine.
     /// A file that fails is reported by name and the rest carry on.
     /// </summary>
-    /// <param name="outputFolder">Where everything converted goes; empty puts each result beside its input file.</param>
+    /// <param name="outputFolder">Where everything converted goes; null puts each result beside its input file.</param>
     public static ConversionResult Convert(IReadOnlyList<string> inputs, DocumentTarget target, string outputFolder,
         IProgress<double>? progress = null, CancellationToken cancel = default)
     {

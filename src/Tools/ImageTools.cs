@@ -120,8 +120,8 @@ public static class ImageTools
                 (int)Math.Round(Math.Max(box.Width, box.Height) / 10.0));
             Pixelate(data, stride, box, block);
 
-            // the frosted style also softens the mosaic blocks
-            if (style == HideStyle.FrostedGlass)
+            // the blur style also softens the mosaic blocks
+            if (style == HideStyle.Blur)
                 for (int i = 0; i < 3; i++)
                     BoxBlur(data, stride, box, Math.Max(1, block / 2));
         }
@@ -402,7 +402,7 @@ public static class ImageTools
     }
 
     public static BitmapSource RenderCollage(IReadOnlyList<BitmapSource> images,
-        CollageSettings s, double scale)
+        CollageSettings s, double scale = 1)
     {
         double width = s.Width * scale;
         double gap = width * s.Spacing;

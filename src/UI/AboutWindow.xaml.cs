@@ -55,9 +55,9 @@ public partial class AboutWindow : Window
         };
         RestartButton.Visibility = result.Status == UpdateStatus.Ready
             ? Visibility.Visible : Visibility.Collapsed;
-        // Only Unavailable keeps the button off; after an up-to-date, ready or failed result the
+        // Only NotInstalled keeps the button off; after an up-to-date, ready or failed result the
         // user can check again.
-        CheckButton.IsEnabled = result.Status != UpdateStatus.Unavailable;
+        CheckButton.IsEnabled = result.Status != UpdateStatus.NotInstalled;
     }
 
     private void OnRestart(object sender, RoutedEventArgs e) => Updates.RestartToUpdate();

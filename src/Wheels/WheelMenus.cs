@@ -100,7 +100,7 @@ public sealed class WheelMenus(Func<AppSettings> settings, Func<Palette> palette
         return $"No {WheelKinds.Describe(requested)} for {what} yet";
     }
 
-    string Output => settings().ResolvedOutputFolder;
+    string? Output => settings().ResolvedOutputFolder;
 
     /// <summary>
     /// Everything that changes what a file looks like. These write a new file
@@ -127,7 +127,9 @@ public sealed class WheelMenus(Func<AppSettings> settings, Func<Palette> palette
                 items.Add(new("COLLAGE", "\uE80A", $"Arrange {files.Count} pictures into one", () => Editor.Present(new CollageWindow(files,
                     (ordered, s) => RunSingle("Making collage", ordered,
                         (_, _) => Sta.Run(() => ImageTools.Collage(ordered, s, Output)))))));
-            if (files.All(ImageTools.CanRemoveInfo))
+            // A lambda rather than the method group, so ImageTools, which holds WPF pictures, is
+            // loaded only once a picture is dropped, not whenever this menu is built.
+            if (files.All(f => ImageTools.CanRemoveInfo(f)))
                 items.Add(new("REMOVE INFO", "\uE8EC", "Strip camera, location and date details",
                     () => RunPerFile("Removing hidden info", files, f => Sta.Run(() => ImageTools.RemoveInfo(f, Output)))));
             return new WheelMenu(items);
@@ -157,7 +159,7 @@ public sealed class WheelMenus(Func<AppSettings> settings, Func<Palette> palette
             // The background preview frame is taken from the first file only, even for a batch.
             items.Add(new("ADD BG", "\uE8B9", many ? "Put the recordings on a background" : "Put the recording on a background", () => Editor.Present(new BackgroundWindow(files,
                 s => RunPerFile("Adding background", files, (f, p, c) => MediaTools.AddBackgroundAsync(f, s, Output, p, c), cancellable: true),
-                () => MediaTools.FrameAtAsync(files[0])))));
+                () => MediaTools.FrameAtAsync(files[0], 0, 1100, CancellationToken.None)))));
             // Join appears only when there are at least two clips. The order comes back from the
             // window, not from the drop order.
             if (many)
@@ -190,9 +192,9 @@ public sealed class WheelMenus(Func<AppSettings> settings, Func<Palette> palette
             items.Add(new("COMPRESS", "\uE73F", many ? $"Make {files.Count} smaller PDF copies" : "Make a smaller copy (text stays sharp)",
                 () => RunPerFile("Compressing PDF", files, f => Task.Run(() => PdfCompress.Compress(f, Output)))));
             items.Add(new("LOCK", "\uE72E", "Save a copy that needs a password to open", () => Editor.Present(new PasswordWindow(
-                protect: true, files, pw => RunPerFile("Adding a password", files, f => Task.Run(() => PdfPasswords.AddPassword(f, pw, Output)))))));
+                locking: true, files, pw => RunPerFile("Adding a password", files, f => Task.Run(() => PdfPasswords.AddPassword(f, pw, Output)))))));
             items.Add(new("UNLOCK", "\uE785", "Save a copy without the password (you need to know it)", () => Editor.Present(new PasswordWindow(
-                protect: false, files, pw => RunPerFile("Removing the password", files, f => Task.Run(() => PdfPasswords.RemovePassword(f, pw, Output)))))));
+                locking: false, files, pw => RunPerFile("Removing the password", files, f => Task.Run(() => PdfPasswords.RemovePassword(f, pw, Output)))))));
             return new WheelMenu(items);
         }
 
@@ -505,7 +507,7 @@ public sealed class WheelMenus(Func<AppSettings> settings, Func<Palette> palette
         if (result.Failures.Count > 0) lines.Add($"Skipped {result.Failures.Count}: {result.Failures[0]}");
 
         // The first output is what the toast opens or reveals, even when there were several.
-        toast.Complete("Done", string.Join(" · ", lines), result.Outputs[0], lingerSeconds: 6);
+        toast.Complete("Done", string.Join(" · ", lines), result.Outputs[0], seconds: 6);
     }
 
     async void Copy(IReadOnlyList<string> files) => await Guard("copy", async () =>
@@ -550,7 +552,7 @@ public sealed class WheelMenus(Func<AppSettings> settings, Func<Palette> palette
         catch (Exception e)
         {
             Log.Write($"Couldn't {what}: {e}");
-            ToastWindow.Notify(palette(), "Couldn't " + what, e.Message, isError: true);
+            ToastWindow.Notify(palette(), "Couldn't " + what, e.Message, error: true);
         }
     }
 }

@@ -125,15 +125,15 @@ public partial class BackgroundWindow : Window
     /// <summary>Open a video and show its opening moment, ready for the picture to sit behind it.</summary>
     private async Task StartVideoPreview(string path)
     {
-        var info = await VideoService.ProbeAsync(path);
+        var info = await FFmpeg.ProbeAsync(path);
         // A zero or negative duration means the probe failed; _player stays null and the dialog
         // keeps the picture path.
-        if (info.Duration <= 0)
+        if (info.DurationSeconds <= 0)
         {
             Loading.Text = "Couldn't read that video.";
             return;
         }
-        _player = new VideoPreview(path, info.Width, info.Height, info.Duration);
+        _player = new VideoPreview(path, info.Video!.Width, info.Video.Height, info.DurationSeconds);
         PreviewKeyDown += OnKey;
         // The player is disposed only when the window closes.
         Closed += (_, _) => _player.Dispose();
