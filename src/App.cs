@@ -46,7 +46,7 @@ public partial class App : System.Windows.Application
             Shutdown();
             return;
         }
-        // Timing the wheel's own picture, on this machine's hardware: Santra --bench <directory>
+        // Timing the wheel's own picture, on this machine's hardware: Santra --bench <report file>
         if (e.Args.Length == 2 && e.Args[0] == "--bench")
         {
             Bench.Run(e.Args[1]);

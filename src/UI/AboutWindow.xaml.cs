@@ -45,7 +45,7 @@ public partial class AboutWindow : Window
         CheckButton.IsEnabled = false;
         UpdateText.Text = "Checking for updates…";
         var result = await Updates.CheckAndDownloadAsync();
-        // Any status not handled here, Unavailable included, shows the not-installed text.
+        // Any status not handled here, NotInstalled included, shows the not-installed text.
         UpdateText.Text = result.Status switch
         {
             UpdateStatus.UpToDate => "You have the latest version (" + Updates.CurrentVersion + ").",
