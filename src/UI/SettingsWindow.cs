@@ -147,7 +147,7 @@ public partial class SettingsWindow : Window
         PlanText.Text = pro ? "Braremex Pro" : "Free";
         PlanDetail.Text = pro
             ? "Signed in as " + Wheel.Core.Account.Email + ". Unlimited files on up to 3 PCs."
-            : (Wheel.Core.Account.FreeLeft == 0 ? "You've used all " : $"{Wheel.Core.Account.FreeLeft} of ")
+            : (Wheel.Core.Account.FreeLeft == 0 ? "None of " : $"{Wheel.Core.Account.FreeLeft} of ")
                 + "25 free files left. File actions are always free."
                 + (signed ? " Signed in as " + Wheel.Core.Account.Email + "."
                           : " Bought Pro? Sign in with the same account.");
