@@ -130,13 +130,15 @@ public partial class BackgroundWindow : Window
         // keeps the picture path.
         if (info.DurationSeconds <= 0)
         {
-            Loading.Text = "Couldn't read that video.";
+            TimeText.Text = "Couldn't read that video.";
             return;
         }
         _player = new VideoPreview(path, info.Video!.Width, info.Video.Height, info.DurationSeconds);
         PreviewKeyDown += OnKey;
+        // VideoPreview raises no event, so the play bar reads it four times a second.
+        var tick = new DispatcherTimer(TimeSpan.FromMilliseconds(250), DispatcherPriority.Normal, (_, _) => UpdatePlayBar(), Dispatcher);
         // The player is disposed only when the window closes.
-        Closed += (_, _) => _player.Dispose();
+        Closed += (_, _) => { tick.Stop(); _player.Dispose(); };
         LayerVideo.Source = _player.Frame;
         UpdatePlayBar();
     }
@@ -145,6 +147,7 @@ public partial class BackgroundWindow : Window
     {
         if (_player == null) return;
         _player.Toggle();
+        UpdatePlayBar();
         // Re-bind the frame when playback starts so the layer shows the player's current image.
         if (_player.IsPlaying) LayerVideo.Source = _player.Frame;
     }
