@@ -21,7 +21,11 @@ namespace Syncfusion.Pdf
     /// <summary>A PDF made by one of the renderers.</summary>
     public sealed class PdfDocument : IDisposable
     {
-        public void Save(Stream stream) => throw new NotImplementedException("issue 5");
+        readonly byte[] _bytes;
+
+        internal PdfDocument(byte[] bytes) => _bytes = bytes;
+
+        public void Save(Stream stream) => stream.Write(_bytes);
         public void Dispose() { }
     }
 }

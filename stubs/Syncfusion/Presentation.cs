@@ -7,7 +7,8 @@ namespace Syncfusion.Presentation
 
     public static class Presentation
     {
-        public static IPresentation Open(Stream stream) => throw new NotImplementedException("issue 5");
+        /// <summary>A PPTX deck: its slides in order, each shape's text and place, and the notes.</summary>
+        public static IPresentation Open(Stream stream) => Deck.Read(stream);
     }
 
     public interface IPresentation : IDisposable
@@ -52,6 +53,7 @@ namespace Syncfusion.PresentationRenderer
 
     public static class PresentationToPdfConverter
     {
-        public static PdfDocument Convert(IPresentation presentation) => throw new NotImplementedException("issue 5");
+        /// <summary>One page a slide, at the slide's size, each shape's text at its place.</summary>
+        public static PdfDocument Convert(IPresentation presentation) => new(((Deck)presentation).Pdf);
     }
 }

@@ -5,20 +5,23 @@ namespace Syncfusion.XlsIO
 
     public sealed class ExcelEngine : IDisposable
     {
-        public ExcelApplication Excel => throw new NotImplementedException("issue 5");
+        public ExcelApplication Excel { get; } = new();
         public void Dispose() { }
     }
 
     public sealed class ExcelApplication
     {
         public ExcelVersion DefaultVersion { get; set; }
-        public Workbooks Workbooks => throw new NotImplementedException("issue 5");
+        public Workbooks Workbooks { get; } = new();
     }
 
     public sealed class Workbooks
     {
-        public IWorkbook Open(Stream stream) => throw new NotImplementedException("issue 5");
-        public IWorkbook Open(Stream stream, string separator) => throw new NotImplementedException("issue 5");
+        /// <summary>XLSX, XLSM or XLS, every sheet as the texts its cells show.</summary>
+        public IWorkbook Open(Stream stream) => SheetReader.Excel(stream);
+
+        /// <summary>Text split at the separator, one sheet named after the file.</summary>
+        public IWorkbook Open(Stream stream, string separator) => SheetReader.Delimited(stream, separator);
     }
 
     public interface IWorkbook
@@ -55,6 +58,25 @@ namespace Syncfusion.XlsIORenderer
 
     public sealed class XlsIORenderer
     {
-        public PdfDocument ConvertToPDF(IWorkbook workbook) => throw new NotImplementedException("issue 5");
+        /// <summary>Each sheet from a new page under its name, as rows of cells; a wide sheet is drawn smaller.</summary>
+        public PdfDocument ConvertToPDF(IWorkbook workbook)
+        {
+            var layout = new PdfLayout();
+            foreach (var sheet in workbook.Worksheets)
+            {
+                layout.NewPage();
+                layout.Flow(sheet.Name, 14, bold: true);
+                var used = sheet.UsedRange;
+                var rows = Enumerable.Range(used.Row, Math.Max(0, used.LastRow - used.Row + 1))
+                    .Select(row => Enumerable.Range(used.Column, Math.Max(0, used.LastColumn - used.Column + 1))
+                        .Select(column => sheet.Range[row, column].DisplayText).ToList()).ToList();
+                if (rows.Count == 0) continue;
+                var widths = Enumerable.Range(0, rows[0].Count)
+                    .Select(i => Math.Clamp(rows.Max(row => layout.Measure(row[i], 9, false)) + 8, 24, 200)).ToList();
+                double scale = Math.Min(1, layout.Usable / widths.Sum());
+                foreach (var row in rows) layout.Row(row, [.. widths.Select(w => w * scale)], Math.Max(3, 9 * scale));
+            }
+            return layout.Finish();
+        }
     }
 }
