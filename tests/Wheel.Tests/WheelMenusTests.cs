@@ -58,4 +58,15 @@ public class WheelMenusTests
         Assert.Equal(WheelKind.Actions, asked);
         Assert.Null(actions.Note);
     }
+
+    [Fact]
+    public void RecordingsGetTheirToolsWhenFFmpegIsBesideTheProgram()
+    {
+        Assert.Equal(["TRIM", "COMPRESS", "SPEED", "ADD BG"],
+            _menus.For(WheelKind.Tools, [MakeFile("clip.mp4")]).Items.Select(i => i.Label));
+        Assert.Equal(["COMPRESS", "SPEED", "ADD BG", "JOIN"],
+            _menus.For(WheelKind.Tools, [MakeFile("a.mov"), MakeFile("b.mkv")]).Items.Select(i => i.Label));
+        Assert.Equal(["TRIM", "NORMALIZE"],
+            _menus.For(WheelKind.Tools, [MakeFile("song.mp3")]).Items.Select(i => i.Label));
+    }
 }
