@@ -15,7 +15,8 @@ public static class FFmpeg
     /// </summary>
     private static readonly string[] Quiet = ["-hide_banner", "-nostdin", "-v", "error"];
 
-    private static string Tool(string name) =>
+    /// <summary>The ffmpeg or ffprobe that ships beside the program.</summary>
+    internal static string Tool(string name) =>
         Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? name + ".exe" : name);
 
     /// <summary>Both ffmpeg and ffprobe sit next to the program.</summary>

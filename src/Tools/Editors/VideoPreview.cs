@@ -5,6 +5,7 @@ using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
+using Wheel.Conversion;
 using Wheel.Core;
 
 namespace Wheel.Tools.Editors;
@@ -71,7 +72,7 @@ public sealed class VideoPreview : IDisposable
     void Start(bool play)
     {
         Stop();
-        var info = new ProcessStartInfo(FFmpegPath)
+        var info = new ProcessStartInfo(FFmpeg.Tool("ffmpeg"))
         {
             UseShellExecute = false,
             RedirectStandardOutput = true,
@@ -146,7 +147,4 @@ public sealed class VideoPreview : IDisposable
         _ffmpeg.Dispose();
         _ffmpeg = null;
     }
-
-    /// <summary>The ffmpeg that ships beside the program, found the way FFmpeg finds it.</summary>
-    static string FFmpegPath => Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "ffmpeg.exe" : "ffmpeg");
 }
