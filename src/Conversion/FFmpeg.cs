@@ -24,7 +24,8 @@ public static class FFmpeg
 
     /// <summary>
     /// Reads ffprobe's JSON: the first video stream that isn't a cover picture, the first audio
-    /// stream, and the container's duration and bitrate (0 when it doesn't say).
+    /// stream, and the container's duration and bitrate (0 when it doesn't say). A video stored on its
+    /// side gets the size it shows, since ffmpeg turns its frames upright.
     /// </summary>
     public static async Task<MediaInfo> ProbeAsync(string path, CancellationToken cancel = default)
     {
@@ -38,9 +39,10 @@ public static class FFmpeg
             && Int(Property(s, "disposition"), "attached_pic") != 1);
         var audio = streams.FirstOrDefault(s => Text(s, "codec_type") == "audio");
         var format = Property(json.RootElement, "format");
+        bool sideways = Math.Abs(Rotation(video)) % 180 == 90;
         return new MediaInfo(Number(Text(format, "duration")), (long)Number(Text(format, "bit_rate")),
             video.ValueKind == JsonValueKind.Undefined ? null : new VideoStreamInfo(Text(video, "codec_name") ?? "",
-                Int(video, "width"), Int(video, "height"),
+                Int(video, sideways ? "height" : "width"), Int(video, sideways ? "width" : "height"),
                 Rate(Text(video, "avg_frame_rate")) is > 0 and var rate ? rate : Rate(Text(video, "r_frame_rate"))),
             Text(audio, "codec_name"));
     }
@@ -128,6 +130,12 @@ public static class FFmpeg
 
     private static int Int(JsonElement element, string name) =>
         Property(element, name) is { ValueKind: JsonValueKind.Number } value && value.TryGetInt32(out int number) ? number : 0;
+
+    /// <summary>The display matrix's rotation in degrees, else the older rotate tag's.</summary>
+    private static int Rotation(JsonElement video) =>
+        Property(video, "side_data_list") is { ValueKind: JsonValueKind.Array } list
+            && list.EnumerateArray().Select(data => Int(data, "rotation")).FirstOrDefault(r => r != 0) is not 0 and var r
+            ? r : (int)Number(Text(Property(video, "tags"), "rotate"));
 
     private static double Number(string? text) =>
         double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out double value) ? value : 0;

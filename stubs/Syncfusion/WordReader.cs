@@ -32,7 +32,11 @@ internal static class WordReader
         if (head.StartsWith(@"{\rtf"u8))
         {
             Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
-            return Html(RtfPipe.Rtf.ToHtml(bytes));
+            // The info group is left out: RtfPipe reads its dates, and LibreOffice writes zeros there
+            // when a document has none. Latin-1 keeps every byte as it is.
+            var rtf = Regex.Replace(Encoding.Latin1.GetString(bytes.ToArray()),
+                @"\{\\info(?>[^{}\\]|\\[\s\S]|(?<open>\{)|(?<-open>\}))*(?(open)(?!))\}", "");
+            return Html(RtfPipe.Rtf.ToHtml(new MemoryStream(Encoding.Latin1.GetBytes(rtf))));
         }
         if (head.StartsWith(new byte[] { 0xD0, 0xCF, 0x11, 0xE0 }))
             throw new NotSupportedException("old Word .doc files can't be read here; save it as DOCX first");

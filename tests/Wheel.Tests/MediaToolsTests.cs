@@ -73,6 +73,22 @@ public class MediaToolsTests
     }
 
     [Fact]
+    public async Task AVideoStoredOnItsSideIsProbedAndJoinedUpright()
+    {
+        var clip = await Clips.Make(_folder, "clip.mp4");
+        // A phone's portrait recording: landscape frames with a rotation in the display matrix.
+        var sideways = Path.Combine(_folder, "portrait.mp4");
+        await FFmpeg.ConvertAsync(["-i", clip, "-c", "copy", "-metadata:s:v:0", "rotate=90", "-y", sideways], 2, _ => { }, default);
+
+        var info = await Probe(sideways);
+        var joined = await MediaTools.JoinAsync([sideways, clip], _output, null, default);
+
+        Assert.Equal((120, 160), (info.Video?.Width, info.Video?.Height));
+        var output = (await Probe(joined)).Video;
+        Assert.Equal((120, 160), (output?.Width, output?.Height));
+    }
+
+    [Fact]
     public async Task NormalizeKeepsTheFormatAndLength()
     {
         var tone = await Clips.Make(_folder, "tone.flac", size: null);
