@@ -94,6 +94,8 @@ public static class DocumentFormats
         // returned. The leading dot is stripped and case folded so ".PDF" removes the "pdf"
         // target, matching the lower-case Extension values.
         string current = currentExtension?.TrimStart('.').ToLowerInvariant();
+        // A .htm file is HTML already.
+        if (current == "htm") current = "html";
         // The filter runs on a fresh copy, so the shared tables are never changed; a .csv
         // spreadsheet, for example, is offered Pdf, Xlsx, Tsv and Md.
         return [.. all.Where(t => t.Extension != current)];

@@ -65,21 +65,26 @@ public static class OutputPaths
     private static string CreateFolderIn(string parent, string name)
     {
         int n = 1;
-        while (true)
+        // Creating a folder isn't exclusive as CreateNew is for files, so claims take turns:
+        // two conversions running at once never get the same folder.
+        lock (FolderClaim)
         {
-            // The first attempt uses the bare name; later ones give "name (2)", "name (3)" and so
-            // on, with no "(1)".
-            string path = Path.Combine(parent, n == 1 ? name : $"{name} ({n})");
-            if (!Directory.Exists(path) && !File.Exists(path))
+            while (true)
             {
-                // Unlike CreateIn, this check and create are not exclusive, so two callers racing
-                // on one name can both return the same folder.
-                Directory.CreateDirectory(path);
-                return path;
+                // The first attempt uses the bare name; later ones give "name (2)", "name (3)" and so
+                // on, with no "(1)".
+                string path = Path.Combine(parent, n == 1 ? name : $"{name} ({n})");
+                if (!Directory.Exists(path) && !File.Exists(path))
+                {
+                    Directory.CreateDirectory(path);
+                    return path;
+                }
+                n++;
             }
-            n++;
         }
     }
+
+    private static readonly object FolderClaim = new();
 
     /// <summary>
     /// The Downloads folder under the user's profile — the last resort when the

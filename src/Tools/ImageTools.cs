@@ -72,13 +72,14 @@ public static class ImageTools
     public static string Crop(string input, Rect relative, string outputFolder)
     {
         var image = ImageConverter.Load(input);
-        int x = (int)Math.Round(relative.X * image.PixelWidth);
-        int y = (int)Math.Round(relative.Y * image.PixelHeight);
+        // The start stays inside the picture, so a sliver at the right or bottom edge still keeps
+        // a pixel.
+        int x = Math.Min((int)Math.Round(relative.X * image.PixelWidth), image.PixelWidth - 1);
+        int y = Math.Min((int)Math.Round(relative.Y * image.PixelHeight), image.PixelHeight - 1);
         // At least one pixel, because a CroppedBitmap with zero width or height cannot be created.
         int w = Math.Max(1, (int)Math.Round(relative.Width * image.PixelWidth));
         int h = Math.Max(1, (int)Math.Round(relative.Height * image.PixelHeight));
-        // The width and height are trimmed so the rectangle ends at the image edge. x and y
-        // themselves are not clamped.
+        // The width and height are trimmed so the rectangle ends at the image edge.
         w = Math.Min(w, image.PixelWidth - x);
         h = Math.Min(h, image.PixelHeight - y);
 

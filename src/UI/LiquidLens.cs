@@ -150,11 +150,11 @@ public sealed class LiquidLens
                 // clarity multiply on all three channels, applied BEFORE the coverage
                 // fade; the shade darkens the unlit rim
                 double clarity = clarityBase * (1 - unlit * unlit * edgeSquared * edge * shadeStrength);
-                // The channels are already premultiplied, so multiplying by coverage keeps Pbgra32
-                // valid; the highlight can exceed 255 before clamping.
-                buffer[off] = (byte)Math.Min(255, (b * clarity + ghostR) * coverage);
-                buffer[off + 1] = (byte)Math.Min(255, (g * clarity + ghostR) * coverage);
-                buffer[off + 2] = (byte)Math.Min(255, (r * clarity + ghostR) * coverage);
+                // The channels are already premultiplied; the highlight can exceed 255, so each is
+                // capped before the coverage fade, which keeps it within alpha and Pbgra32 valid.
+                buffer[off] = (byte)(Math.Min(255, b * clarity + ghostR) * coverage);
+                buffer[off + 1] = (byte)(Math.Min(255, g * clarity + ghostR) * coverage);
+                buffer[off + 2] = (byte)(Math.Min(255, r * clarity + ghostR) * coverage);
                 buffer[off + 3] = (byte)(255 * coverage);
             }
         });

@@ -202,11 +202,11 @@ public partial class SettingsWindow : Window
 
     private void OnKeysChanged(object sender, SelectionChangedEventArgs e)
     {
-        // The boxes were filled with KeyChoice items, so these casts hold while each box has a
-        // selection.
-        var convert = ((KeyChoice)ConvertKeyBox.SelectedItem).Key;
-        var tools = ((KeyChoice)ToolsKeyBox.SelectedItem).Key;
-        var actions = ((KeyChoice)ActionsKeyBox.SelectedItem).Key;
+        // The boxes were filled with KeyChoice items; a box left without a selection (a stored
+        // key that isn't in the list) keeps its stored key.
+        var convert = (ConvertKeyBox.SelectedItem as KeyChoice)?.Key ?? _settings.ConvertKey;
+        var tools = (ToolsKeyBox.SelectedItem as KeyChoice)?.Key ?? _settings.ToolsKey;
+        var actions = (ActionsKeyBox.SelectedItem as KeyChoice)?.Key ?? _settings.ActionsKey;
 
         // Three keys are distinct only if all three pairs differ; on a clash nothing is saved, so
         // stored settings never hold a duplicate key.

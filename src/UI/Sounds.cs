@@ -31,10 +31,19 @@ public static class Sounds
             // maps to 7 and slice 9 maps to 1.
             int s = ((slice % Steps.Length) + Steps.Length) % Steps.Length;
             if (!Cache.TryGetValue(s, out byte[]? clip))
-                Cache[s] = clip = MakeClink(1320 * Steps[s], 0.5, volume: _volume);
+            {
+                var made = MakeClink(1320 * Steps[s], 0.5, volume: _volume);
+                // SND_ASYNC reads the clip after PlaySound returns, so it lives on the pinned heap,
+                // where the collector never moves it.
+                Cache[s] = clip = GC.AllocateUninitializedArray<byte>(made.Length, pinned: true);
+                made.CopyTo(clip, 0);
+            }
             // SND_MEMORY makes the byte array the WAV itself, and SND_NODEFAULT prevents the
             // system default sound from playing if the clip fails.
             PlaySound(clip, IntPtr.Zero, SND_ASYNC | SND_NODEFAULT | SND_MEMORY);
+            // A new sound stops the one before it; the one playing is held even once a volume
+            // change has emptied the cache.
+            _playing = clip;
         }
         catch (Exception) { } // the spin itself matters; the sound is garnish
     }
@@ -100,4 +109,5 @@ public static class Sounds
 
     private static readonly double[] Steps = [1, 9 / 8.0, 5 / 4.0, 3 / 2.0, 5 / 3.0, 2, 9 / 4.0, 5 / 2.0];
     private static readonly Dictionary<int, byte[]> Cache = [];
+    private static byte[]? _playing;
 }

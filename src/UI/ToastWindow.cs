@@ -51,7 +51,7 @@ public sealed class ToastWindow : Window
         // Toasts must never take focus from the app the user is working in.
         ShowActivated = false;
         ResizeMode = ResizeMode.NoResize;
-        SizeToContent = SizeToContent.WidthAndHeight;
+        SizeToContent = SizeToContent.Height;
         Width = 340;
 
         _icon = new TextBlock { FontFamily = new FontFamily("Segoe MDL2 Assets"), FontSize = 16,

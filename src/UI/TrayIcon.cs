@@ -54,7 +54,7 @@ public sealed class TrayIcon : IDisposable
         for (int i = 0; i < 6; i++)
             g.DrawArc(pen, 7, 7, 18, 18, i * 60 - 90 + 8, 44);
         // The icon wraps the HICON, which must outlive the disposed bitmap, so the icon is kept in
-        // _image and disposed in Dispose.
+        // _image; it doesn't own the handle, so Dispose destroys that itself.
         return Icon.FromHandle(bmp.GetHicon());
     }
 
@@ -63,6 +63,10 @@ public sealed class TrayIcon : IDisposable
         // The icon is hidden before disposal so it does not linger in the notification area.
         _icon.Visible = false;
         _icon.Dispose();
+        DestroyIcon(_image.Handle);
         _image.Dispose();
     }
+
+    [System.Runtime.InteropServices.DllImport("user32.dll")]
+    private static extern bool DestroyIcon(nint icon);
 }

@@ -142,9 +142,9 @@ namespace Wheel.Tools.Editors
                         var scale = Math.Min(1, 700.0 / Math.Max(image.PixelWidth, image.PixelHeight));
                         return scale >= 1 ? image : ImageTools.Resize(image, (int)(image.PixelWidth * scale), (int)(image.PixelHeight * scale));
                     }).ToList());
-                    // Thumbnails come back in load order; reordering before they arrive only swaps
-                    // _files, so they may not match the current order.
-                    _thumbs.AddRange(thumbs);
+                    // Thumbnails come back in load order; files reordered meanwhile take theirs
+                    // in the current order.
+                    _thumbs.AddRange(_files.Select(f => thumbs[paths.IndexOf(f)]));
                     Loading.Visibility = Visibility.Collapsed;
                     RenderPreview();
                 }

@@ -53,8 +53,10 @@ public partial class SpeedWindow
                 var info = await FFmpeg.ProbeAsync(files[0]);
                 _info = info;
 
-                // Nothing to hear, nothing to keep — and the checkbox said otherwise.
-                if (_info.AudioCodec is null)
+                // Nothing to hear, nothing to keep — and the checkbox said otherwise. Only the
+                // first file is probed, so a batch keeps the box: SpeedUpAsync drops the sound
+                // of each file that has none.
+                if (_info.AudioCodec is null && _files.Count == 1)
                 {
                     KeepSound.IsChecked = false;
                     KeepSound.IsEnabled = false;
